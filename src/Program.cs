@@ -10,8 +10,8 @@ namespace AliquisStartStop
 {
     class Program
     {
-        private static string broadIpAddr10 = "10.0.0.255";
-        private static string broadIpAddr192 = "192.168.193.255";
+        private static string broadIpAddr10 = Environment.GetEnvironmentVariable("ALIQUIS_BROADCAST_10") ?? "10.0.0.255";
+        private static string broadIpAddr192 = Environment.GetEnvironmentVariable("ALIQUIS_BROADCAST_192") ?? "192.168.193.255";
         private static int port = 11000;
 
         private static string accountRoot = "root";
@@ -124,6 +124,13 @@ namespace AliquisStartStop
                         RestartHost(sipOrMac, host, config, accountRoot, pwdRoot);
                     }
                 }
+            }
+            else if (command == "-host_stop")
+            {
+                if (!TestConnection(sipOrMac, accountRoot, pwdRoot))
+                    return;
+
+                StopHost(sipOrMac, accountRoot, pwdRoot);
             }
             else 
             {
@@ -261,6 +268,21 @@ namespace AliquisStartStop
         }
 
         /// <summary>
+        /// Stop the running Host on computer with given IP address.
+        /// </summary>
+        private static void StopHost(string ip, string user, string password)
+        {
+            ProcessStartInfo start = new ProcessStartInfo();
+            start.FileName = connector;
+            string remote = "aliquisctl proc halt ALL";
+            start.Arguments = string.Format("-ssh -t {0} -pw {1} {2}", QuoteArgument(user + "@" + ip), QuoteArgument(password), QuoteArgument(remote));
+            start.RedirectStandardInput = true;
+            start.UseShellExecute = false;
+            start.CreateNoWindow = true;
+            Process.Start(start);
+        }
+
+        /// <summary>
         /// Send a Wake on Lan message to the given MAC address.
         /// </summary>
         private static void WakeOnLan(string mac, string broadcastIp, int port)
@@ -271,6 +293,7 @@ namespace AliquisStartStop
             mac = mac.Replace(" ", "");
 
             Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.EnableBroadcast = true;
             IPAddress broadcast = IPAddress.Parse(broadcastIp);
 
             IPEndPoint ep = new IPEndPoint(broadcast, port);
@@ -291,8 +314,7 @@ namespace AliquisStartStop
                     y += 2;
                 }
             }
-            // The packet is sent on a new socket. SendTo to a broadcast address is used without
-            // EnableBroadcast being set, and the UdpClient created above is never used.
+            // The packet is sent on a new socket, and the UdpClient created above is never used.
             s.SendTo(packet, ep);
         }
 
@@ -463,15 +485,15 @@ namespace AliquisStartStop
             start = new ProcessStartInfo();
             start.FileName = "cmd.exe";
             // This goes through cmd.exe so that "y" is piped in, which answers a host-key prompt
-            // from plink. The process is not waited on and its exit code is not read, so the
-            // method returns true whenever the connector file exists.
-            start.Arguments = string.Format("echo y | plink.exe -ssh {1} -l {0} -pw {2} exit", QuoteArgument(user), QuoteArgument(ip), QuoteArgument(password));
+            // from plink. A non-zero exit code means the SSH login failed.
+            start.Arguments = string.Format("/c echo y | plink.exe -ssh {1} -l {0} -pw {2} exit", QuoteArgument(user), QuoteArgument(ip), QuoteArgument(password));
             start.RedirectStandardInput = true;
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
-            Process.Start(start);
+            Process checker = Process.Start(start);
+            checker.WaitForExit();
 
-            return true;
+            return checker.ExitCode == 0;
         }
 
         private static int SearchForFile(string ip, string path, string file, string user, string password)
