@@ -292,13 +292,13 @@ namespace AliquisStartStop
             mac = mac.Replace(":", "");
             mac = mac.Replace(" ", "");
 
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             s.EnableBroadcast = true;
             IPAddress broadcast = IPAddress.Parse(broadcastIp);
 
             IPEndPoint ep = new IPEndPoint(broadcast, port);
 
-            UdpClient client = new UdpClient();
+            using UdpClient client = new UdpClient();
             int i = 0;
             // The packet is 1024 bytes, of which only the first 102 are set: 6 bytes of 0xFF, then
             // 16 copies of the 6 MAC bytes. The rest are zero and are still sent.
@@ -384,9 +384,9 @@ namespace AliquisStartStop
             {
                 string workfolder = Path.GetDirectoryName(arg).Replace(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string file = Path.GetFileName(arg);
-                // The extension is compared with case, while ext has already been lowercased by
-                // the caller. So APPLES.CONF with ext .conf still gets .conf appended.
-                if (Path.GetExtension(file) != ext)
+                // The extension is compared without case, as ext has already been lowercased by
+                // the caller. So APPLES.CONF with ext .conf is kept as it is.
+                if (!string.Equals(Path.GetExtension(file), ext, StringComparison.OrdinalIgnoreCase))
                 {
                     file = file + ext;
                 }
