@@ -410,7 +410,7 @@ namespace AliquisStartStop
                 else if ((found = SearchForFile(ip, configFolder, arg + "*" + ext, user, password)) == 1)
                 {
                     // configFolder + config + wildcard + extension
-                    config = config = configFolder + arg + "*" + ext;
+                    config = configFolder + arg + "*" + ext;
                 }
                 else if(found >1)
                 {
