@@ -298,7 +298,6 @@ namespace AliquisStartStop
 
             IPEndPoint ep = new IPEndPoint(broadcast, port);
 
-            using UdpClient client = new UdpClient();
             int i = 0;
             // The packet is 1024 bytes, of which only the first 102 are set: 6 bytes of 0xFF, then
             // 16 copies of the 6 MAC bytes. The rest are zero and are still sent.
@@ -314,7 +313,6 @@ namespace AliquisStartStop
                     y += 2;
                 }
             }
-            // The packet is sent on a new socket, and the UdpClient created above is never used.
             s.SendTo(packet, ep);
         }
 
