@@ -473,14 +473,13 @@ namespace AliquisStartStop
         }
         private static bool TestSSH(string ip, string user, string password)
         {
-            ProcessStartInfo start;
             if (!File.Exists(connector))
             {
                 Console.WriteLine("ERROR: " + connector + " is missing!");
                 return false;
             }
             
-            start = new ProcessStartInfo();
+            ProcessStartInfo start = new ProcessStartInfo();
             start.FileName = "cmd.exe";
             // This goes through cmd.exe so that "y" is piped in, which answers a host-key prompt
             // from plink. A non-zero exit code means the SSH login failed.
